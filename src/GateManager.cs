@@ -17,8 +17,10 @@ namespace GateManagerManaged
         private FeatureGateSettings _featureGateSettings;
         private readonly Dictionary<string, ComplexFeatureGate> _featureStates = new Dictionary<string, ComplexFeatureGate>();
         private readonly List<IGateManagerCallback> _gateManagerCallbacks = new List<IGateManagerCallback>();
+#if WINDOWS
         private EarlyAdopterProgramUIThread _earlyAdopterProgramUIThread;
         private DiagnosticUIThread _diagnosticUIThread;
+#endif
 
 		internal static GateManagerStates GateManagerStates { get; set; } = new GateManagerStatesFromStorage();
         internal static bool AsyncQueryFeatureGateService { get; set; } = true;
@@ -120,8 +122,10 @@ namespace GateManagerManaged
             if (localeChanged)
             {
                 // Re-show UI, so that all UI elements are re-instantiated, new templates are loaded and re-localized.
+#if WINDOWS
                 ReshowUI();
                 ReshowDiagUI();
+#endif
             }
 
             return true;
@@ -133,11 +137,13 @@ namespace GateManagerManaged
         /// </summary>
         internal bool Destroy()
         {
+#if WINDOWS
             _earlyAdopterProgramUIThread?.CloseWindow();
             _earlyAdopterProgramUIThread = null;
 
             _diagnosticUIThread?.CloseWindow();
             _diagnosticUIThread = null;
+#endif
 
             // Waits at most 5000 ms for each background task. A timeout is only logged, and the
             // task keeps running while the service below is destroyed.
@@ -447,6 +453,7 @@ namespace GateManagerManaged
             return complexFeatureGate.IsEnabled;
         }
 
+#if WINDOWS
         public bool ShowUI(IntPtr hWndParent, UIFlags uiFlags)
         {
             if (_earlyAdopterProgramUIThread == null)
@@ -541,6 +548,7 @@ namespace GateManagerManaged
             InvokeUIStateChangedEventAsync(UIType.Diagnostics, hWnd, visible);
 
         }
+#endif
 
         /// <summary>
         /// True if any gate needs a restart. The check runs under the states lock.

@@ -1,8 +1,6 @@
 using FSLogging;
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Threading;
 using System.Threading.Tasks;
 
 namespace GateManagerManaged

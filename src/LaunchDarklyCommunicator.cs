@@ -33,19 +33,19 @@ namespace GateManagerManaged
         {
             if (_initialized)
             {
-                SoldaTor(LogGateManager.General, "Communicator already initialized, returning.");
+                FSLog(LogGateManager.General, "Communicator already initialized, returning.");
                 return;
             }
 
             if (String.IsNullOrWhiteSpace(product))
             {
-                SoldaTorError(LogGateManager.General, "Product name is not set.");
+                FSLogError(LogGateManager.General, "Product name is not set.");
                 return;
             }
 
             if (version is null)
             {
-                SoldaTorError(LogGateManager.General, "Version is not set.");
+                FSLogError(LogGateManager.General, "Version is not set.");
                 return;
             }
 
@@ -87,7 +87,7 @@ namespace GateManagerManaged
                 string clientType = typeof(LdClient).FullName;
                 if (String.IsNullOrWhiteSpace(clientType))
                 {
-                    SoldaTorError(LogGateManager.General, "Client type name is not set.");
+                    FSLogError(LogGateManager.General, "Client type name is not set.");
                     return;
                 }
 
@@ -101,14 +101,14 @@ namespace GateManagerManaged
                 
                 if (clientAssembly is null)
                 {
-                    SoldaTorError(LogGateManager.General, "Failed to load LaunchDarkly client assembly.");
+                    FSLogError(LogGateManager.General, "Failed to load LaunchDarkly client assembly.");
                     return;
                 }
 
                 Type ServiceType = clientAssembly.GetType(clientType);
                 if (ServiceType is null)
                 {
-                    SoldaTorError(LogGateManager.General, "Failed to find LaunchDarkly client type.");
+                    FSLogError(LogGateManager.General, "Failed to find LaunchDarkly client type.");
                     return;
                 }
 
@@ -129,7 +129,7 @@ namespace GateManagerManaged
                 _ldClient = serviceMethodInfo?.Invoke(null, new object[] { mobileKey, ldUser, TimeSpan.FromSeconds(10) });
                 if (_ldClient == null)
                 {
-                    SoldaTorError(LogGateManager.General, "Failed to initialize LaunchDarkly client.");
+                    FSLogError(LogGateManager.General, "Failed to initialize LaunchDarkly client.");
                     return;
                 }
 
@@ -164,7 +164,7 @@ namespace GateManagerManaged
         {
             if (_initialized == false)
             {
-                SoldaTor(LogGateManager.General, "Not initialized so there is nothing to clean up.");
+                FSLog(LogGateManager.General, "Not initialized so there is nothing to clean up.");
                 return;
             }
 
@@ -197,7 +197,7 @@ namespace GateManagerManaged
         {
             if (_initialized == false)
             {
-                FSLogging.Logging.SoldaTor(LogGateManager.General, "LaunchDarklyCommunicator is not initializeed.");
+                FSLogging.Logging.FSLog(LogGateManager.General, "LaunchDarklyCommunicator is not initializeed.");
                 return null;
             }
 
@@ -213,7 +213,7 @@ namespace GateManagerManaged
 
             if (flags is null)
             {
-                SoldaTorError(LogGateManager.General, "Flag dictionary was not set.");
+                FSLogError(LogGateManager.General, "Flag dictionary was not set.");
                 return null;
             }
 
@@ -231,7 +231,7 @@ namespace GateManagerManaged
         {
             if (_initialized == false)
             {
-                FSLogging.Logging.SoldaTor(LogGateManager.General, "LaunchDarklyCommunicator is not initializeed.");
+                FSLogging.Logging.FSLog(LogGateManager.General, "LaunchDarklyCommunicator is not initializeed.");
                 return FeatureFlagStates.NotAbleToDetermine;
             }
 
@@ -247,11 +247,11 @@ namespace GateManagerManaged
                     // Return if the lookup failed because the flag does not exist in environment
                     if (evaluationDetail.Reason.Kind == EvaluationReasonKind.Error && evaluationDetail.Reason.ErrorKind == EvaluationErrorKind.FlagNotFound)
                     {
-                        SoldaTor(LogGateManager.General, "Feature flag in not defined in service.");
+                        FSLog(LogGateManager.General, "Feature flag in not defined in service.");
                         return FeatureFlagStates.NotDefined;
                     }
 
-                    SoldaTor(LogGateManager.General, "Unable to determine feature flag value. Internet communication failure?");
+                    FSLog(LogGateManager.General, "Unable to determine feature flag value. Internet communication failure?");
                     return FeatureFlagStates.NotAbleToDetermine;
                 }
                 // evaluationDetail is dynamic on this path, so the comparison with true is
@@ -267,17 +267,17 @@ namespace GateManagerManaged
                     // Return if the lookup failed because the flag does not exist in environment
                     if (evaluationDetail.Reason.Kind == EvaluationReasonKind.Error && evaluationDetail.Reason.ErrorKind == EvaluationErrorKind.FlagNotFound)
                     {
-                        SoldaTor(LogGateManager.General, "Feature flag in not defined in service.");
+                        FSLog(LogGateManager.General, "Feature flag in not defined in service.");
                         return FeatureFlagStates.NotDefined;
                     }
 
-                    SoldaTorWarning(LogGateManager.General, "Unable to determine feature flag value. Internet communication failure?");
+                    FSLogWarning(LogGateManager.General, "Unable to determine feature flag value. Internet communication failure?");
                     return FeatureFlagStates.NotAbleToDetermine;
                 }
                 return evaluationDetail.Value ? FeatureFlagStates.On : FeatureFlagStates.Off;
             }
 
-            SoldaTorError(LogGateManager.General, "LaunchDarkly client is not initialized");
+            FSLogError(LogGateManager.General, "LaunchDarkly client is not initialized");
             return FeatureFlagStates.NotAbleToDetermine;
         }
         #endregion
@@ -296,13 +296,13 @@ namespace GateManagerManaged
             }
             catch (Exception e)
             {
-                SoldaTorError(LogGateManager.General, e);
+                FSLogError(LogGateManager.General, e);
                 return null;
             }
 
             if (fg == null || fg.Count <= 0)
             {
-                SoldaTorWarning(LogGateManager.General, "Unable to find Mobile Key.");
+                FSLogWarning(LogGateManager.General, "Unable to find Mobile Key.");
                 return null;
             }
 
@@ -313,11 +313,11 @@ namespace GateManagerManaged
             // A blank key is still returned, and Initialize stops when it sees it.
             if (String.IsNullOrWhiteSpace(mobileKey))
             {
-                SoldaTorWarning(LogGateManager.General, "mobile key is null or empty");
+                FSLogWarning(LogGateManager.General, "mobile key is null or empty");
             }
             else
             {
-                SoldaTorInformation(LogGateManager.General, $"Mobile key for {product} {version} found ({fg[0].ServiceName})");
+                FSLogInformation(LogGateManager.General, $"Mobile key for {product} {version} found ({fg[0].ServiceName})");
             }
 
             return mobileKey;
