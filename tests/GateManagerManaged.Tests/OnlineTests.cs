@@ -113,6 +113,11 @@ namespace GateManagerManaged.Tests
             WriteFlags("""{"mob-GateManager":{"GateManager.AllowSendFeedback":false}}""");
             try
             {
+                // The first online instance warms the gate in the background.
+                var gateManager = Create("Warming", true);
+                WaitUntil(() => LoadSettings("GateManager").FeatureGates.GetValueOrDefault("GateManager.AllowSendFeedback")?.ServiceEnabled == false);
+                Factory.ReleaseInstance(gateManager);
+
                 using var online = new GateManagerFeatureGates(isOnline: true);
                 Assert.False(online.AllowSendFeedback);
             }
