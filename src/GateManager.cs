@@ -517,7 +517,7 @@ namespace GateManagerManaged
 
         private void OnEarlyAdopterProgramUIStateChanged(IntPtr hWnd, bool visible)
         {
-            InvokeUIStateChangedEventAsync(UIType.Diagnostics, hWnd, visible);
+            InvokeUIStateChangedEventAsync(UIType.EarlyAdopterProgram, hWnd, visible);
 
             if (!visible)
             {

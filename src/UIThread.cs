@@ -14,11 +14,13 @@ namespace GateManagerManaged
     {
         private GateManager _gateManager;
         private bool _useGateManagerLocale;
+        private bool _useModal;
 
-        public UIThread(GateManager gateManager, nint hWndParent, bool useGateManagerLocale = true)
+        public UIThread(GateManager gateManager, nint hWndParent, bool useGateManagerLocale = true, bool useModal = false)
         {
             _gateManager = gateManager;
             _useGateManagerLocale = useGateManagerLocale;
+            _useModal = useModal;
             HWndParent = hWndParent;
 
         }
@@ -43,25 +45,24 @@ namespace GateManagerManaged
 
         private void InitializeUI()
         {
-            // With no configs no window is created, so Window stays null and later ShowWindow
-            // calls start a new thread again.
-            if (GateManager.GateManagerConfigs == null || GateManager.GateManagerConfigs.Count == 0)
-            {
-                return;
-            }
-
-            var gateManagerConfig = GateManager.GateManagerConfigs[0];
-            // The copied locale must be set before the GateManager is built from this config.
-            gateManagerConfig.Locale = _gateManager.CurrentGateManagerLocale;
-
-            CompositeGateManager = new(new GateManager(gateManagerConfig));
+            CompositeGateManager = new(_gateManager);
             Window = CreateWindow(CompositeGateManager);
             Window.DataContext = CompositeGateManager;
 
             Window.Loaded += OnWindowLoaded;
             Window.Closed += OnWindowClosed;
 
-           
+            new WindowInteropHelper(Window).Owner = HWndParent;
+            // A modal window returns from ShowDialog once closed; Dispatcher.Run then takes the
+            // shutdown that OnWindowClosed posted.
+            if (_useModal)
+            {
+                Window.ShowDialog();
+            }
+            else
+            {
+                Window.Show();
+            }
         }
 
         protected virtual void OnWindowLoaded(object sender, RoutedEventArgs e)
@@ -71,6 +72,8 @@ namespace GateManagerManaged
 
         protected virtual void OnWindowClosed(object sender, EventArgs e)
         {
+            CloseDiagnosticWindow();
+
             // Ends Dispatcher.Run on the window thread so that thread can exit and CloseWindow's
             // Join can return.
             Window?.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
