@@ -403,9 +403,9 @@ namespace GateManagerManaged
 
                     featureIds.Add(fg.FeatureId);
                 }
-
-                OverrideFeatureGates(featureIds, null);
             }
+
+            OverrideFeatureGates(featureIds, null);
         }
 
         // IsFeatureEnabledExternal() is used for external product requests which are undertaked on a per-case basis and documented

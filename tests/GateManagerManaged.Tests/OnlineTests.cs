@@ -41,12 +41,25 @@ namespace GateManagerManaged.Tests
         [Fact]
         public void LiveChanges_UpdateAndSaveGatesAndCallBackForRealTimeGates()
         {
-            WriteFlags("""{"mob-LiveChanges":{"RealTime":true,"Fixed":false}}""");
-            var gateManager = Create("LiveChanges", true, Gate("RealTime", FeatureStyles.UseRealTimeState | FeatureStyles.DefaultEnabled), Gate("Fixed"));
+            WriteFlags("""{"mob-LiveChanges":{"RealTime":true,"Fixed":false,"Beta":true}}""");
+            var gateManager = Create("LiveChanges", true, Gate("RealTime", FeatureStyles.UseRealTimeState | FeatureStyles.DefaultEnabled), Gate("Fixed"),
+                Gate("Beta", FeatureStyles.UseRealTimeState | FeatureStyles.BetaFeature | FeatureStyles.DefaultEnabled));
             var callback = new RecordingCallback();
             gateManager.RegisterCallback(callback);
             Assert.True(gateManager.IsFeatureEnabledExternal("RealTime"));
             Assert.False(gateManager.IsFeatureEnabledExternal("Fixed"));
+
+            // A listener that waits for another thread's query is answered when the user's choices are reset.
+            Assert.True(gateManager.IsFeatureEnabledExternal("Beta"));
+            gateManager.OverrideFeatureGate("Beta", false);
+            bool answered = false;
+            gateManager.RegisterCallback(new RecordingCallback
+            {
+                OnChange = featureId => answered = Task.Run(() => gateManager.IsFeatureEnabledExternal(featureId)).Wait(5000)
+            });
+            gateManager.ClearFeatureGatesOverride();
+            Assert.True(answered);
+            Assert.Equal(("Beta", true), callback.Changes.Last());
 
             WriteFlags("""{"mob-LiveChanges":{"RealTime":false,"Fixed":true}}""");
             WaitUntil(() => callback.Changes.Contains(("RealTime", false)));

@@ -88,10 +88,12 @@ namespace GateManagerManaged.Tests
         public bool Throws { get; init; }
         public ConcurrentQueue<(string FeatureId, bool IsEnabled)> Changes { get; } = new();
         public int Restarts;
+        public Action<string>? OnChange { get; init; }
 
         public void OnFeatureStateChanged(string featureId, bool isEnabled)
         {
             Changes.Enqueue((featureId, isEnabled));
+            OnChange?.Invoke(featureId);
             if (Throws)
             {
                 throw new InvalidOperationException("The listener failed.");
